@@ -63,7 +63,7 @@ namespace ExcelMoaddiyan
                     await MoaddiyanSessionChecker.PrepareClientAsync(httpClient);
 
                     var response = await httpClient.DeleteAsync(
-                        $"https://api.taxinvoice.example/api/users/delsession?userId={loggedOnUser.User.Id}&sessionId={ExcelMoaddiyan.Properties.Settings.Default.SessionId}");
+                        $"{ExcelMoaddiyan.Properties.Settings.Default.ApiRoot}api/users/delsession?userId={loggedOnUser.User.Id}&sessionId={ExcelMoaddiyan.Properties.Settings.Default.SessionId}");
                     // Error bodies are a JSON-encoded string message. The form is re-enabled so
                     // the user can retry.
                     if (response.StatusCode != HttpStatusCode.OK)
@@ -148,7 +148,7 @@ namespace ExcelMoaddiyan
                 {
                     await MoaddiyanSessionChecker.PrepareClientAsync(httpClient);
 
-                    var response = await httpClient.GetAsync("https://api.taxinvoice.example/api/workspace/ex?onlyActive=true&onlyOwned=false&onlyMember=false");
+                    var response = await httpClient.GetAsync($"{ExcelMoaddiyan.Properties.Settings.Default.ApiRoot}api/workspace/ex?onlyActive=true&onlyOwned=false&onlyMember=false");
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
                         Cursor = Cursors.Default;
@@ -221,7 +221,7 @@ namespace ExcelMoaddiyan
                 {
                     await MoaddiyanSessionChecker.PrepareClientAsync(httpClient);
 
-                    var response = await httpClient.GetAsync($"https://api.taxinvoice.example/api/excelmapping/{ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId}");
+                    var response = await httpClient.GetAsync($"{ExcelMoaddiyan.Properties.Settings.Default.ApiRoot}api/excelmapping/{ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId}");
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
                         Cursor = Cursors.Default;
@@ -687,7 +687,7 @@ namespace ExcelMoaddiyan
                     await MoaddiyanSessionChecker.PrepareClientAsync(httpClient);
 
                     var content = JsonConvert.SerializeObject(invoice);
-                    var response = await httpClient.PostAsync($"https://api.taxinvoice.example/api/invoice/{ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId}",
+                    var response = await httpClient.PostAsync($"{ExcelMoaddiyan.Properties.Settings.Default.ApiRoot}api/invoice/{ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId}",
                          new StringContent(content, UTF8Encoding.UTF8, "application/json"));
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
@@ -720,7 +720,7 @@ namespace ExcelMoaddiyan
                 {
                     await MoaddiyanSessionChecker.PrepareClientAsync(httpClient);
 
-                    var response = await httpClient.GetAsync($"https://api.taxinvoice.example/api/invoice/{ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId}/last");
+                    var response = await httpClient.GetAsync($"{ExcelMoaddiyan.Properties.Settings.Default.ApiRoot}api/invoice/{ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId}/last");
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
                         MessageBox.Show(JsonConvert.DeserializeObject<string>(await response.Content.ReadAsStringAsync()));
@@ -1110,7 +1110,7 @@ namespace ExcelMoaddiyan
                             if (invoice.SalerBranchCode.Length > 4)
                             {
                                 invoice.SalerBranchCode = value.Substring(value.Length - 3).Trim();
-                                invoice.SalerBranchCode = value.Substring(0, value.Length - 4).Trim();
+                                invoice.SalerBranchName = value.Substring(0, value.Length - 4).Trim();
                             }
                             break;
 
@@ -1818,7 +1818,7 @@ namespace ExcelMoaddiyan
                             if (DordaBex.Models.Intamedia.IntamediaCountry.Countries
                                 .Any(c => c.Code == invoice.DestinationCountryCode))
                             {
-                                invoice.OriginCountryName =
+                                invoice.DestinationCountryName =
                                     DordaBex.Models.Intamedia.IntamediaCountry.Countries
                                         .Where(c => c.Code == invoice.DestinationCountryCode)
                                         .Single().Name;

@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using RSecurityBackend.Models.DatabaseContext;
 using RSecurityBackend.Models.Generic;
 using System;
 using System.Collections.Generic;
@@ -280,7 +279,7 @@ namespace MelriRel.LanlafenIntegration
                 command.Parameters.AddWithValue("IrTaxId", IrTaxId);
                 command.Parameters.AddWithValue("IsSandbox", isSandbox);
                 command.Parameters.AddWithValue("Ins", Ins);
-                command.Parameters.AddWithValue("inno", taxid == "" ? null : (object)Convert.ToInt64(taxid.Substring(12, 10), 16));
+                command.Parameters.AddWithValue("inno", taxid == "" ? null : (object)Convert.ToInt64(taxid.Substring(11, 10), 16));
                 command.Connection = _Connection;
                 var affRows = command.ExecuteNonQuery();
                 if (affRows > 0)
@@ -352,6 +351,7 @@ namespace MelriRel.LanlafenIntegration
             ConnectionStringBuilder.UserID = DbUserName;
             ConnectionStringBuilder.Password = DbPassword;
             ConnectionStringBuilder.InitialCatalog = DbDatabase;
+            ConnectionStringBuilder.TrustServerCertificate = true;
 
             try
             {
@@ -767,8 +767,7 @@ namespace MelriRel.LanlafenIntegration
         {
             try
             {
-                RunCommand(string.Format("USE {0}", DatabaseName));
-                return true;
+                return RunCommand(string.Format("USE {0}", DatabaseName));
             }
             catch
             {
