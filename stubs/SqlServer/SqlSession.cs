@@ -231,6 +231,7 @@ CREATE TEMP VIEW sys_parameters AS
         /// </summary>
         string Rewrite(string sql)
         {
+            sql = ExpandFunctions(sql);
             sql = Regex.Replace(sql, @"(\[[^\]]+\]|\b\w+)\s*\.\s*(?:\[dbo\]|\bdbo)\s*\.", m =>
             {
                 var database = m.Groups[1].Value.Trim('[', ']');
@@ -245,7 +246,7 @@ CREATE TEMP VIEW sys_parameters AS
             var top = Regex.Match(sql, @"^\s*SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?\s+", Options);
             if (top.Success)
                 sql = "SELECT " + sql.Substring(top.Length).Trim().TrimEnd(';') + " LIMIT " + top.Groups[1].Value;
-            return ExpandFunctions(sql);
+            return sql;
         }
 
         static string RewriteConvert(string sql)
