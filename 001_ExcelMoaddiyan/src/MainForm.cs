@@ -170,6 +170,7 @@ namespace ExcelMoaddiyan
                         ExcelMoaddiyan.Properties.Settings.Default.WorkspacesJson = result;
                         ExcelMoaddiyan.Properties.Settings.Default.Save();
 
+                        cmbWorkspace.Items.Clear();
                         cmbWorkspace.Items.AddRange(workspaces);
                         if (workspaces.Any(w => w.Workspace.Id == ExcelMoaddiyan.Properties.Settings.Default.WorkspaceId))
                         {

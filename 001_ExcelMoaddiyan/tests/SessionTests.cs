@@ -42,7 +42,7 @@ namespace ExcelMoaddiyan.Tests
             Assert.Equal(HttpStatusCode.OK, _api.Get("api/workspace/ex?onlyActive=true&onlyOwned=false&onlyMember=false", settings.Token, out _));
             Assert.Contains(settings.SessionId.ToString(), settings.LoggenOnUserJson);
             form.Invoke(new Action(form.Close));
-            Assert.True(program.Join(30000));
+            Assert.True(program.Wait(30000));
         }
 
         /// <summary>
@@ -88,8 +88,9 @@ namespace ExcelMoaddiyan.Tests
             settings.SessionId = sessionId;
             settings.WorkspacesJson = "";
 
-            var window = Ui.Start(() => Application.Run(new MainForm()));
-            var form = Ui.WaitForForm<MainForm>();
+            MainForm form = null;
+            var window = Ui.Start(() => Application.Run(form = new MainForm()));
+            Ui.WaitFor(() => form?.IsHandleCreated == true ? form : null, "the main window");
             var mappings = Ui.Field<ComboBox>(form, "cmbMapping");
             Ui.WaitFor(() => Ui.Invoke(form, () => mappings.Items.Count > 0 ? mappings : null), "the mappings");
 
@@ -97,7 +98,7 @@ namespace ExcelMoaddiyan.Tests
             var question = Ui.Answer(DialogResult.Yes);
             var restart = Ui.Answer();
             form.Invoke(new Action(form.Close));
-            window.Join(30000);
+            window.Wait(30000);
             return new[] { question, restart, settings.LoggenOnUserJson, settings.Token, settings.SessionId.ToString() };
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -18,12 +19,42 @@ namespace ExcelMoaddiyan.Tests
     {
         const BindingFlags Members = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-        public static Thread Start(Action run)
+        // Mono marshals every await's continuation to the first thread that ran a form, so one
+        // STA thread runs all of them, one after the other.
+        static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+        static readonly Thread Worker = StartWorker();
+
+        static Thread StartWorker()
         {
-            var thread = new Thread(() => run()) { IsBackground = true };
+            var thread = new Thread(() =>
+            {
+                foreach (var action in Work.GetConsumingEnumerable())
+                    action();
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             return thread;
+        }
+
+        /// <summary>
+        /// Runs a form's message loop (or the program's start) on the forms' thread.
+        /// </summary>
+        public static Task Start(Action run)
+        {
+            var done = new TaskCompletionSource<bool>();
+            Work.Add(() =>
+            {
+                try
+                {
+                    run();
+                    done.SetResult(true);
+                }
+                catch (Exception exp)
+                {
+                    done.SetException(exp);
+                }
+            });
+            return done.Task;
         }
 
         public static T WaitFor<T>(Func<T> find, string what, int seconds = 60) where T : class
@@ -47,7 +78,7 @@ namespace ExcelMoaddiyan.Tests
         }
 
         public static T WaitForForm<T>() where T : Form =>
-            WaitFor(() => Application.OpenForms.Cast<Form>().OfType<T>().FirstOrDefault(f => f.IsHandleCreated), typeof(T).Name);
+            WaitFor(() => Application.OpenForms.Cast<Form>().OfType<T>().FirstOrDefault(f => f.IsHandleCreated && !f.IsDisposed && f.Visible), typeof(T).Name);
 
         public static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, Members).GetValue(owner);
 
