@@ -24,7 +24,12 @@ namespace ExcelMoaddiyan
                 }
             }
 
-            Application.Run(new MainForm());
+            // Mono leaves a form run by Application.Run(form) deaf to input for good once it
+            // turned itself off while loading, as MainForm does; shown on its own, it is not.
+            var mainForm = new MainForm();
+            mainForm.FormClosed += (sender, e) => Application.ExitThread();
+            mainForm.Show();
+            Application.Run();
         }
     }
 }
