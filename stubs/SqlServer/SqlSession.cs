@@ -110,7 +110,8 @@ CREATE TEMP VIEW sys_parameters AS
         {
             var name = Regex.Match(declared ?? "", @"^\s*(\w*)").Groups[1].Value.ToLowerInvariant();
             name = name switch { "integer" => "int", "blob" => "varbinary", "" => "nvarchar", _ => name };
-            return Types.FirstOrDefault(t => t.Name == name) is var found && found.Name != null ? found : Types.First(t => t.Name == "nvarchar");
+            var found = Types.FirstOrDefault(t => t.Name == name);
+            return found.Name != null ? found : Types.First(t => t.Name == "nvarchar");
         }
 
         static int LengthOf(string declared)
