@@ -900,7 +900,7 @@ namespace ExcelMoaddiyan
                             }
                             else
                             {
-                                if (columnIndex != -1 && rowData[columnIndex].GetType() == System.Type.GetType("System.DateTime"))
+                                if (columnIndex != -1 && rowData[columnIndex].IsDateTime)
                                 {
                                     dt = DateTime.Parse(System.Convert.ToString((DateTime)rowData[columnIndex]));
                                 }
