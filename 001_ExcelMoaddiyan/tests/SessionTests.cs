@@ -49,17 +49,20 @@ namespace ExcelMoaddiyan.Tests
         /// Application.Restart ends the log-out; in the test host it would start the test host
         /// again. The log-out runs in an AppDomain of its own, which has no entry assembly, so
         /// Restart refuses there with NotSupportedException and MainForm shows that message.
+        /// The company list is given as cached, so the main window loads the mappings once and
+        /// no load is still under way when the session ends.
         /// </summary>
         [Fact]
         public void LogOutAsksEndsTheSessionAndClearsTheStoredOne()
         {
             _api.Use();
             var user = _api.LogIn();
+            _api.Get("api/workspace/ex?onlyActive=true&onlyOwned=false&onlyMember=false", user.Token, out var workspaces);
             var domain = AppDomain.CreateDomain("log-out", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 var driver = (LogOutDriver)domain.CreateInstanceAndUnwrap(typeof(LogOutDriver).Assembly.FullName, typeof(LogOutDriver).FullName);
-                var seen = driver.LogOut(_api.ApiRoot, ExcelMoaddiyan.Properties.Settings.Default.LoggenOnUserJson, user.Token, user.SessionId);
+                var seen = driver.LogOut(_api.ApiRoot, ExcelMoaddiyan.Properties.Settings.Default.LoggenOnUserJson, user.Token, user.SessionId, workspaces);
 
                 Assert.Contains("آیا از خروج از حساب کاربری خود اطمینان دارید؟", seen[0]);
                 Assert.Contains("'Restart' is not supported", seen[1]);
@@ -79,14 +82,14 @@ namespace ExcelMoaddiyan.Tests
         /// Opens the main window on a stored session and clicks log-out, answering yes; returns
         /// the two messages shown and the stored user, token and session id afterwards.
         /// </summary>
-        public string[] LogOut(string apiRoot, string userJson, string token, Guid sessionId)
+        public string[] LogOut(string apiRoot, string userJson, string token, Guid sessionId, string workspacesJson)
         {
             var settings = ExcelMoaddiyan.Properties.Settings.Default;
             settings["ApiRoot"] = apiRoot;
             settings.LoggenOnUserJson = userJson;
             settings.Token = token;
             settings.SessionId = sessionId;
-            settings.WorkspacesJson = "";
+            settings.WorkspacesJson = workspacesJson;
 
             MainForm form = null;
             var window = Ui.Start(() => Application.Run(form = new MainForm()));
