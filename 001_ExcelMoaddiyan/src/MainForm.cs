@@ -309,8 +309,18 @@ namespace ExcelMoaddiyan
                     ExcelMoaddiyan.Properties.Settings.Default.Save();
 
                     // First sheet, with no row limit.
-                    await ImportExcel(dlg.FileName, 0,
-                        ExcelMoaddiyan.Properties.Settings.Default.IgnoreTopRows);
+                    try
+                    {
+                        await ImportExcel(dlg.FileName, 0,
+                            ExcelMoaddiyan.Properties.Settings.Default.IgnoreTopRows);
+                    }
+                    catch (Exception exp)
+                    {
+                        Cursor = Cursors.Default;
+                        Enabled = true;
+
+                        MessageBox.Show(exp.ToString());
+                    }
                 }
             }
         }
@@ -731,7 +741,6 @@ namespace ExcelMoaddiyan
                     response.EnsureSuccessStatusCode();
 
                     Cursor = Cursors.Default;
-                    Enabled = true;
 
                     return JsonConvert.DeserializeObject<IntamediaInvoice>(await response.Content.ReadAsStringAsync());
                 }

@@ -72,7 +72,7 @@ namespace ExcelMoaddiyan.Tests
             using (var workbook = new XLWorkbook())
             {
                 var sheet = workbook.AddWorksheet("فاکتورها");
-                var header = new[] { "شماره", "تاریخ", "شناسه مالیاتی", "خریدار", "کد اقتصادی", "کد کالا", "شرح", "مقدار", "فی", "تخفیف", "نرخ ارزش افزوده", "واحد", "مبلغ پرداخت", "روش پرداخت" };
+                var header = new[] { "شماره", "تاریخ", "شناسه مالیاتی", "خریدار", "کد اقتصادی", "کد کالا", "شرح", "مقدار", "فی", "تخفیف", "نرخ ارزش افزوده", "واحد", "مبلغ پرداخت", "روش پرداخت", "کشور مقصد" };
                 for (var c = 0; c < header.Length; c++)
                     sheet.Cell(1, c + 1).Value = header[c];
                 for (var r = 0; r < rows.Length; r++)
@@ -100,7 +100,7 @@ namespace ExcelMoaddiyan.Tests
         {
             var form = Open(Zagros);
             var first = Workbook(
-                new object[] { 7, new DateTime(2024, 4, 3), "", "فروشگاه ستاره", "10100000001", "2710000138624", "فرش", 2, 1000000, 100000, 10, "عدد", 1000000, "نقد" },
+                new object[] { 7, new DateTime(2024, 4, 3), "", "فروشگاه ستاره", "10100000001", "2710000138624", "فرش", 2, 1000000, 100000, 10, "عدد", 1000000, "نقد", "006" },
                 new object[] { 7, 45385, "", "", "", "2710000138625", "گلیم", 1, 500000, "", 10, "کیلوگرم", 200000, "کارت به کارت" },
                 new object[] { "", 45386, "", "بازرگانی آرمان", "", "2710000138626", "سفال", 3, 40000, "", 9, "عدد" });
             var messages = Ui.Await(Ui.Begin(form, "ImportExcel", first, 0, 1, 0));
@@ -118,9 +118,18 @@ namespace ExcelMoaddiyan.Tests
             Assert.Equal(240000m, merged.SumOfItemValueAddedPrices);
             Assert.Equal(2640000m, merged.TotalBill);
             Assert.Equal(2090000m, merged.Items[0].FinalPrice);
+            Assert.Equal("آلمان", merged.DestinationCountryName);
+            Assert.Null(merged.OriginCountryName);
 
             var second = Workbook(new object[] { "", "", "", "فروشگاه ستاره", "", "2710000138627", "تابلو", 1, 90000 });
-            Ui.Await(Ui.Begin(form, "ImportExcel", second, 0, 1, 0));
+            // Looked at on the form's thread while it runs: after the last invoice is fetched, the
+            // form stays off until the upload ends.
+            var upload = Ui.Begin(form, "ImportExcel", second, 0, 1, 0);
+            var enabledWhileUploading = false;
+            while (!upload.IsCompleted && Ui.OpenMessageBox() == null)
+                enabledWhileUploading |= Ui.Invoke(form, () => form.Enabled && Ui.Field<ToolStripStatusLabel>(form, "lblStatus").Text.StartsWith("مرحلهٔ ۳"));
+            Ui.Await(upload);
+            Assert.False(enabledWhileUploading);
             var numbered = Last();
             Assert.Equal(8, numbered.InvoiceNumber);
             Assert.Equal(new DateTime(2024, 4, 3, 0, 0, 2), numbered.DateTime);
@@ -133,6 +142,19 @@ namespace ExcelMoaddiyan.Tests
             Assert.Contains("ورود صورتحساب با ترتیب 2 با این خطا مواجه شد", Assert.Single(messages));
             Assert.Contains("FormatException", messages[0]);
             Assert.Equal(8, Last().InvoiceNumber);
+
+            // A file that is no workbook, chosen in the import button's dialog.
+            var notAWorkbook = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+            File.WriteAllText(notAWorkbook, "فاکتورها");
+            var click = Ui.Begin(form, "btnImportExcel_Click", form, EventArgs.Empty);
+            var dialog = Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && f.AcceptButton != null && f.Visible), "the file dialog");
+            dialog.Invoke(new Action(() =>
+            {
+                dialog.Controls.OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = notAWorkbook;
+                ((IButtonControl)dialog.AcceptButton).PerformClick();
+            }));
+            Assert.Single(Ui.Await(click));
+            Assert.True(Ui.Invoke(form, () => form.Enabled));
             form.Invoke(new Action(form.Close));
         }
     }

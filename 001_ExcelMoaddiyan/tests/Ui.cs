@@ -105,7 +105,7 @@ namespace ExcelMoaddiyan.Tests
             return started.Task.Unwrap();
         }
 
-        static Form OpenMessageBox()
+        public static Form OpenMessageBox()
         {
             try
             {

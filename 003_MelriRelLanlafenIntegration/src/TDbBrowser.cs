@@ -28,7 +28,7 @@ namespace MelriRel.LanlafenIntegration
             if (string.IsNullOrEmpty(DatabaseServer))
                 return;
 
-            Connect(DatabaseServer, DatabaseName, UserName, Password, "__Sys__");
+            Connect(DatabaseServer, DatabaseName, UserName, Password, SysDBName);
         }
         #endregion
 
@@ -767,7 +767,10 @@ namespace MelriRel.LanlafenIntegration
         {
             try
             {
-                return RunCommand(string.Format("USE {0}", DatabaseName));
+                var currentDatabase = _Connection.Database;
+                var exists = RunCommand(string.Format("USE {0}", DatabaseName));
+                _Connection.ChangeDatabase(currentDatabase);
+                return exists;
             }
             catch
             {

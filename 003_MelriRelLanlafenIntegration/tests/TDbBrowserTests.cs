@@ -50,6 +50,15 @@ namespace MelriRel.LanlafenIntegration.Tests
 
             browser.ChangeDatabase(_server.Server, StandInServer.User, StandInServer.Password, workspace.Database);
             Assert.Equal("A1B2C3", browser.GetTaxMemoryId());
+
+            // A system database of another name is the one read.
+            var master = _server.Connect("master");
+            Assert.True(master.RunCommand("CREATE TABLE __WorkSpace__ (Id int PRIMARY KEY, Name nvarchar(100), MdbPath nvarchar(260))"));
+            Assert.True(master.RunCommand("CREATE TABLE __TaxPayerWorkSpace__ (WSId int PRIMARY KEY)"));
+            Assert.True(master.RunCommand("INSERT INTO __WorkSpace__ VALUES (2, N'بهار', N'D:\\Lanlafen\\Bahar1404.mdb')"));
+            Assert.True(master.RunCommand("INSERT INTO __TaxPayerWorkSpace__ VALUES (2)"));
+            var other = new TDbBrowser(_server.Server, "", StandInServer.User, StandInServer.Password, "master");
+            Assert.Equal("Bahar1404", Assert.Single(other.Workspaces).Database);
         }
 
         [Fact]
@@ -142,7 +151,7 @@ namespace MelriRel.LanlafenIntegration.Tests
             Assert.Null(browser.RunScript("SELECT * FROM NoSuchTable", out var scriptError, out _));
             Assert.IsType<Microsoft.Data.SqlClient.SqlException>(scriptError);
             Assert.True(browser.ExistsDatabase("Sanaye1403"));
-            Assert.Equal("Sanaye1403", browser.CurrentDatabase);
+            Assert.Equal("master", browser.CurrentDatabase);
         }
     }
 }
